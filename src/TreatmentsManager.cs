@@ -97,7 +97,7 @@ public class TreatmentsManager : MonoBehaviour
         }
         else
         {
-            TreatmentsFile_PathName = RootFolderName;
+            TreatmentsFile_PathName = RootFolderName + PatientString + PatientNum.ToString("D3") + ".txt";
             Directory.CreateDirectory(RootFolderName);
             Debug.Log("TreatmentsFile_PathName = " + TreatmentsFile_PathName);
         }
@@ -119,7 +119,7 @@ public class TreatmentsManager : MonoBehaviour
 
         string localpathfilename;
 
-        string FtpPath = "ftp.files-host.example/data";
+        string FtpPath = "ftp://ftp.files-host.example/data";
 
         localpathfilename = TreatmentsFile_PathName;
 
@@ -153,7 +153,7 @@ public class TreatmentsManager : MonoBehaviour
     public static async Task UploadFTP_async()
     {
 
-        var request = (FtpWebRequest)WebRequest.Create("ftp://upload-server.example/data/test/");
+        var request = (FtpWebRequest)WebRequest.Create("ftp://upload-server.example/data/test/test.txt");
         request.Method = WebRequestMethods.Ftp.UploadFile;
         request.Credentials = new NetworkCredential("FTP_USERNAME_PLACEHOLDER", "FTP_PASSWORD_PLACEHOLDER");
 
@@ -162,10 +162,10 @@ public class TreatmentsManager : MonoBehaviour
         using (var requestStream = request.GetRequestStream())
         {
             await fileStream.CopyToAsync(requestStream);
-            using (var response = (FtpWebResponse)request.GetResponse())
-            {
-                Debug.Log("done uploading, status: " + response.StatusDescription);
-            }
+        }
+        using (var response = (FtpWebResponse)request.GetResponse())
+        {
+            Debug.Log("done uploading, status: " + response.StatusDescription);
         }
 
     }
@@ -1113,6 +1113,7 @@ public class TreatmentsManager : MonoBehaviour
     public void DuplicateTreatmentsFile()
     {
         string filecompletepath = PatientFolderPathName + @"TreatmentLogs.txt";
+        File.Copy(TreatmentsFile_PathName, filecompletepath, true);
     }
 
     public void TriggerDoneUploadingFiles()
