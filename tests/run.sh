@@ -13,7 +13,7 @@ moto_server -H 127.0.0.1 -p 5123 > "$work/moto.log" 2>&1 &
 pids=$!
 /usr/bin/python3 tests/ftp_server.py "$FTP_ROOT" > "$work/ftp.log" 2>&1 &
 pids="$pids $!"
-trap 'kill $pids' EXIT
+trap 'kill $pids 2>/dev/null || true' EXIT
 
 dotnet build tests/Tests.csproj -c Release -nologo -v q
 for i in $(seq 60); do curl -sf -X PUT "$S3_SERVICE_URL/$S3_BUCKET" >/dev/null && break; sleep 1; done
