@@ -28,11 +28,11 @@ public class Scene
         {
             if (field.FieldType == typeof(GameObject))
             {
-                field.SetValue(Manager, new GameObject(field.Name));
+                field.SetValue(Manager, new GameObject());
             }
             else if (field.FieldType.IsSubclassOf(typeof(MonoBehaviour)))
             {
-                GameObject uiObject = new GameObject(field.Name);
+                GameObject uiObject = new GameObject();
                 Objects.Add(uiObject);
                 field.SetValue(Manager, uiObject.AddComponent(field.FieldType));
             }
@@ -43,7 +43,7 @@ public class Scene
 
     T Add<T>() where T : MonoBehaviour
     {
-        GameObject gameObject = new GameObject(typeof(T).Name);
+        GameObject gameObject = new GameObject();
         Objects.Add(gameObject);
         return gameObject.AddComponent<T>();
     }

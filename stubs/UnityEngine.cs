@@ -8,14 +8,8 @@ namespace UnityEngine
 {
     public class GameObject
     {
-        public string name;
         public bool activeSelf = true;
         List<MonoBehaviour> components = new List<MonoBehaviour>();
-
-        public GameObject(string name)
-        {
-            this.name = name;
-        }
 
         public GameObject gameObject
         {

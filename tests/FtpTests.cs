@@ -38,7 +38,7 @@ public class FtpTests
         Scene scene = MakeScene();
         Sync(scene);
         string[] sent = { "Patient_001/session_1.txt", "Patient_002/session_1.txt", "Patient_002/session_2.txt" };
-        TestFolder.WaitFor(() => Array.TrueForAll(sent, f => File.Exists(ServerRoot + "/PatientData/" + f) && new FileInfo(ServerRoot + "/PatientData/" + f).Length == new FileInfo(data + "PatientData/" + f).Length));
+        scene.RunFrames(() => Array.TrueForAll(sent, f => File.Exists(ServerRoot + "/PatientData/" + f) && new FileInfo(ServerRoot + "/PatientData/" + f).Length == new FileInfo(data + "PatientData/" + f).Length), 30);
 
         foreach (string file in sent)
         {
@@ -97,7 +97,7 @@ public class FtpTests
         TreatmentsManager.FTP_Upload_async(file, "ftp.upload-server.example", "FTP_USERNAME_PLACEHOLDER", "FTP_PASSWORD_PLACEHOLDER", "").Wait();
         scene.Manager.GetTreatments();
         scene.Manager.UploadFile();
-        TestFolder.WaitFor(() => File.Exists(ServerRoot + "/session_2.txt") && new FileInfo(ServerRoot + "/session_2.txt").Length > 0);
+        scene.RunFrames(() => File.Exists(ServerRoot + "/session_2.txt") && new FileInfo(ServerRoot + "/session_2.txt").Length > 0, 30);
 
         Assert.Equal(File.ReadAllText(file), File.ReadAllText(ServerRoot + "/session_2.txt"));
         Assert.Equal(File.ReadAllText(scene.Manager.TreatmentsFile_PathName), File.ReadAllText(ServerRoot + "/data"));

@@ -1,7 +1,4 @@
-using System;
-using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using UnityEngine;
 
 static class TestFolder
@@ -13,14 +10,5 @@ static class TestFolder
         Directory.CreateDirectory(folder);
         Application.persistentDataPath = folder;
         return folder;
-    }
-
-    public static void WaitFor(Func<bool> done)
-    {
-        Stopwatch watch = Stopwatch.StartNew();
-        while (!done() && watch.Elapsed.TotalSeconds < 30)
-        {
-            Thread.Sleep(50);
-        }
     }
 }
