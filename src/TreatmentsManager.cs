@@ -549,7 +549,8 @@ public class TreatmentsManager : MonoBehaviour
             string last2chars_DateTime = @"";
             string last2chars_sLastDateTime = @"";
 
-            while ((sHistoryLine = sr.ReadLine()) != null)
+            // at the end of the log, a DateTime line with no value closes the last session
+            while ((sHistoryLine = sr.ReadLine() ?? (fVoltageSensedList.Count > 0 && formattedDateTimeString != "" ? "\"DateTime\":" : null)) != null)
             {
 
 
@@ -599,6 +600,7 @@ public class TreatmentsManager : MonoBehaviour
                             if (elementsDateTime.Length < 2)
                             {
                                 Debug.Log("!! str_DateTimeSplit < 2");
+                                continue;
                             }
                         }
 
@@ -607,14 +609,13 @@ public class TreatmentsManager : MonoBehaviour
                         elementsDateTime[1] = elementsDateTime[1].Replace(@"""", @"");
                         elementsDateTime[1] = elementsDateTime[1].Replace(@"-", @":");
 
-                        TreatmentDate_T = elementsDateTime[0];
-                        TreatmentTime_T = elementsDateTime[1];
-
                         // 24 Hour Format so 20:47
                         string[] elementsDate = elementsDateTime[0].Split(new[] { '-' }, System.StringSplitOptions.RemoveEmptyEntries);
                         if (sLastDateTime == "")
                         {
                             sLastDateTime = formattedDateTimeString;
+                            TreatmentDate_T = elementsDateTime[0];
+                            TreatmentTime_T = elementsDateTime[1];
                         }
 
                         // the last two chars of the time are the seconds
@@ -746,7 +747,7 @@ public class TreatmentsManager : MonoBehaviour
                                     }
                                     else
                                     {
-                                        if (savedDay == savedDay2)
+                                        if (TreatmentDate_T == TreatmentDateList[TreatmentDateList.Count - 2])
                                         {
                                             SessionsPerDayList[NumDays - 1] += 1;
                                             DurationPerDayList[NumDays - 1] += Duration_T;
@@ -771,6 +772,8 @@ public class TreatmentsManager : MonoBehaviour
 
 
                                 sLastDateTime = formattedDateTimeString;
+                                TreatmentDate_T = elementsDateTime[0];
+                                TreatmentTime_T = elementsDateTime[1];
 
                                 SessionsCounter++;
                                 last2chars_sLastDateTime = "";

@@ -46,7 +46,7 @@ public class LocalJobsTests
         return samples.ToString();
     }
 
-    // three sessions of 1, 2 and 1 minutes over two days; the last sample opens a session that stays uncounted
+    // sessions of 1, 2, 1 and 0 minutes over two days; the last is a single sample on lastDate
     string WriteLog(string lastDate)
     {
         string path = scene.Manager.RootFolderName + "TreatmentLog.txt";
@@ -67,26 +67,27 @@ public class LocalJobsTests
     {
         scene.Manager.ParseTreatmentLogsToSessions(WriteLog("2026-12-02"));
 
+        Assert.Equal(new[] { "2026-12-01", "2026-12-01", "2026-12-02", "2026-12-02" }, scene.Manager.TreatmentDateList);
+        Assert.Equal(new[] { "10:00:00", "11:00:05", "09:00:03", "10:00:07" }, scene.Manager.TreatmentTimeList);
+        AssertAverages("3.25", "2", "2");
+
+        // a session dated 2000 is left out
+        scene.Manager.ParseTreatmentLogsToSessions(WriteLog("2000-01-01"));
         Assert.Equal(3, scene.Manager.NumTreatmentsInHistory);
         AssertAverages("4", "2", "1.5");
-
-        // the last session is closed by a sample dated 2000, so it is left out
-        scene.Manager.ParseTreatmentLogsToSessions(WriteLog("2000-01-01"));
-        Assert.Equal(2, scene.Manager.NumTreatmentsInHistory);
-        AssertAverages("3", "1.5", "1");
     }
 
     [Fact]
     public void ParseTreatmentLogsToSessionsKeepsTheDateRange()
     {
-        scene.Manager.Text_StartDate.text = "12/2/2026";
+        scene.Manager.Text_StartDate.text = "12/1/2026";
         scene.Manager.DateRangeStartYear = scene.Manager.DateRangeEndYear = 2026;
         scene.Manager.DateRangeStartMonth = scene.Manager.DateRangeEndMonth = 12;
-        scene.Manager.DateRangeStartDay = scene.Manager.DateRangeEndDay = 2;
+        scene.Manager.DateRangeStartDay = scene.Manager.DateRangeEndDay = 1;
         scene.Manager.ParseTreatmentLogsToSessions(WriteLog("2026-12-02"));
 
         Assert.Equal(2, scene.Manager.NumTreatmentsInHistory);
-        AssertAverages("5", "3", "2");
+        AssertAverages("3", "3", "2");
 
         scene.Manager.ClearDateRange();
         Assert.Equal("", scene.Manager.Text_StartDate.text);
