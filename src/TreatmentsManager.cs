@@ -435,7 +435,7 @@ public class TreatmentsManager : MonoBehaviour
         LogFileManager.LogOut("UpdatePatientNameFolder(sPatientID)");
         if (Application.platform == RuntimePlatform.Android)
         {
-            PatientFolderPath = Application.persistentDataPath;
+            PatientFolderPath = Application.persistentDataPath + "/";
         }
         if (Application.platform == RuntimePlatform.WindowsEditor)
         {
@@ -446,10 +446,13 @@ public class TreatmentsManager : MonoBehaviour
             PatientFolderPath = Application.dataPath + "\\";
         }
 
-        PatientFolderPath = RootFolderName + "\\";
+        if (Application.platform != RuntimePlatform.Android)
+        {
+            PatientFolderPath = RootFolderName + "\\";
+        }
         string sPatientID = @"Patient_" + iPatientID.ToString("D3");
 
-        PatientFolderPathName = PatientFolderPath + sPatientID + "\\";
+        PatientFolderPathName = PatientFolderPath + sPatientID + "/";
         LogFileManager.LogOut("PatientFolderPathName: " + PatientFolderPathName);
         {
             FileInfo file = new FileInfo(PatientFolderPathName);

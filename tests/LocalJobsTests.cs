@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text;
+using UnityEngine;
 using Xunit;
 
 public class LocalJobsTests
@@ -106,5 +107,18 @@ public class LocalJobsTests
         Assert.Single(sessionFiles);
         Assert.StartsWith("Patient 007 session created ", File.ReadAllText(sessionFiles[0]));
         Assert.Equal(File.ReadAllText(scene.Manager.TreatmentsFile_PathName), File.ReadAllText(folder + "TreatmentLogs.txt"));
+
+        // on Android the folder is made under the app's data path
+        string appData = TestFolder.Make();
+        Application.platform = RuntimePlatform.Android;
+        try
+        {
+            scene.Manager.UpdatePatientNameFolder(8);
+        }
+        finally
+        {
+            Application.platform = RuntimePlatform.WindowsPlayer;
+        }
+        Assert.Single(Directory.GetFiles(appData + "/Patient_008", "Patient_008_*s.txt"));
     }
 }
