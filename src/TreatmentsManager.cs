@@ -245,11 +245,13 @@ public class TreatmentsManager : MonoBehaviour
         {
             FtpWebResponse response = (FtpWebResponse)request.GetResponse();
             long f = response.ContentLength;
+            response.Close();
             return f;
         }
         catch (WebException ex)
         {
             FtpWebResponse response = (FtpWebResponse)ex.Response;
+            response.Close();
             if (response.StatusCode == FtpStatusCode.ActionNotTakenFileUnavailable)
             {
                 return 0;
@@ -274,16 +276,18 @@ public class TreatmentsManager : MonoBehaviour
         request.KeepAlive = false;
         request.Method = WebRequestMethods.Ftp.UploadFile;
         request.UseBinary = true;
-        request.ContentLength = FileInfo.Length;
 
         int buffLength = 2048;
         byte[] buff = new byte[buffLength];
         int contentLength = 0;
         BoolMutexFileUploading = true;
-        FileStream fs = FileInfo.OpenRead();
+        FileStream fs = null;
+        Stream strm = null;
         try
         {
-            Stream strm = request.GetRequestStream();
+            request.ContentLength = FileInfo.Length;
+            fs = FileInfo.OpenRead();
+            strm = request.GetRequestStream();
             contentLength = fs.Read(buff, 0, buffLength);
             while (contentLength != 0)
             {
@@ -299,6 +303,8 @@ public class TreatmentsManager : MonoBehaviour
             Debug.LogError("Error uploading file: " + ex.Message);
             LogFileManager.LogOut("TreatmentsManager: Error GetDirectories");
             BoolMutexFileUploading = false;
+            fs?.Close();
+            strm?.Close();
             return;
         }
         LogFileManager.LogOut("FTP_Upload_async Successful: " + serverloc);
@@ -327,15 +333,17 @@ public class TreatmentsManager : MonoBehaviour
         request.KeepAlive = false;
         request.Method = WebRequestMethods.Ftp.UploadFile;
         request.UseBinary = true;
-        request.ContentLength = FileInfo.Length;
         int buffLength = 2048;
         byte[] buff = new byte[buffLength];
         int contentLength = 0;
-        FileStream fs = FileInfo.OpenRead();
+        FileStream fs = null;
+        Stream strm = null;
 
         try
         {
-            Stream strm = request.GetRequestStream();
+            request.ContentLength = FileInfo.Length;
+            fs = FileInfo.OpenRead();
+            strm = request.GetRequestStream();
             contentLength = fs.Read(buff, 0, buffLength);
 
             while (contentLength != 0)
@@ -352,6 +360,8 @@ public class TreatmentsManager : MonoBehaviour
         {
             Debug.LogError("Error uploading file: " + ex.Message);
             BoolMutexFileUploading = false;
+            fs?.Close();
+            strm?.Close();
             return false;
         }
 
@@ -1441,6 +1451,10 @@ public class TreatmentsManager : MonoBehaviour
                         }
                     }
 
+                }
+                else
+                {
+                    PatientTreatmentSync = 99;
                 }
             }
             catch

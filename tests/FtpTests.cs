@@ -55,6 +55,20 @@ public class FtpTests
     }
 
     [Fact]
+    public void SyncGoesOnPastAFileItCannotRead()
+    {
+        Scene scene = MakeScene();
+        using (File.Open(data + "PatientData/Patient_001/session_1.txt", FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            Sync(scene);
+        }
+
+        Assert.Equal(0, scene.Manager.PatientTreatmentSync);
+        scene.RunFrames(() => File.Exists(ServerRoot + "/PatientData/Patient_002/session_2.txt"), 10);
+        Assert.True(File.Exists(ServerRoot + "/PatientData/Patient_002/session_2.txt"));
+    }
+
+    [Fact]
     public void SyncStopsWithoutInternet()
     {
         Scene scene = MakeScene();
