@@ -987,7 +987,7 @@ public class TreatmentsManager : MonoBehaviour
                     }
                     else
                     {
-                        CurrentList.Add(((float)Math.Round(double.Parse(splitstring[1]), 2)));
+                        CurrentList.Add((float)Math.Round(double.Parse(splitstring[1]), 2));
                     }
                 }
                 if (currentLine.Contains(@"Frequency") && splitstring.Length != 0)
@@ -1122,7 +1122,7 @@ public class TreatmentsManager : MonoBehaviour
 
     void SetProgressBar(float currentvalue, float maxvalue)
     {
-        ProgressBarPercentage = (currentvalue) / ((maxvalue) / 100f);
+        ProgressBarPercentage = currentvalue / (maxvalue / 100f);
         ProgressBar.BarValue = ProgressBarPercentage;
     }
 
@@ -1194,7 +1194,7 @@ public class TreatmentsManager : MonoBehaviour
             Text_PatientTreatmentSync.text = "";
             Text_PatientTreatmentSync.gameObject.SetActive(false);
             SyncImage.gameObject.SetActive(true);
-            SetProgressBar((100.0f), 100.0f);
+            SetProgressBar(100.0f, 100.0f);
         }
 
 
@@ -1259,7 +1259,7 @@ public class TreatmentsManager : MonoBehaviour
                 {
                     try
                     {
-                        folders = System.IO.Directory.GetDirectories(@TreatmentsPathAddress, "*", SearchOption.AllDirectories);
+                        folders = System.IO.Directory.GetDirectories(TreatmentsPathAddress, "*", SearchOption.AllDirectories);
                         SetProgressBar(iCurrentFolder + 1, folders.Length);
                         PatientTreatmentSync = 5;//   go to the next state which is to setup to checking the files in folder
                         jCurrentFile = filesLength = 0;
@@ -1334,7 +1334,7 @@ public class TreatmentsManager : MonoBehaviour
                                 // create folder on server
                                 serverlocalfolderpath = @"PatientData/" + lastfoldername;
                                 pathwithfolder = LogFileManager.PathAddress + lastfoldername;
-                                LogFileManager.LogOut("FTP_CreateFolder: " + @serverlocalfolderpath);
+                                LogFileManager.LogOut("FTP_CreateFolder: " + serverlocalfolderpath);
                                 FTP_CreateFolder("ftp.upload-server.example", "FTP_USERNAME_PLACEHOLDER", "FTP_PASSWORD_PLACEHOLDER", serverlocalfolderpath);
                             }
                             catch
@@ -1372,14 +1372,14 @@ public class TreatmentsManager : MonoBehaviour
                             {
                                 if (jCurrentFile < filesLength)
                                 {
-                                    Debug.Log("Uploading File: " + files[jCurrentFile].ToString());
-                                    LogFileManager.LogOut("Uploading File: " + files[jCurrentFile].ToString());
-                                    Text_UploadingFile.text = files[jCurrentFile].ToString();
+                                    Debug.Log("Uploading File: " + files[jCurrentFile]);
+                                    LogFileManager.LogOut("Uploading File: " + files[jCurrentFile]);
+                                    Text_UploadingFile.text = files[jCurrentFile];
                                     if (iCurrentFolder != 0) // disable uploading the first folder
                                     {
                                         try
                                         {
-                                            string thefilename = @files[jCurrentFile];
+                                            string thefilename = files[jCurrentFile];
                                             if (thefilename.Contains("TreatmentLogs.txt"))
                                             {
                                                 Debug.Log("bypassing old TreatmentLogs.txt file");
@@ -1390,10 +1390,10 @@ public class TreatmentsManager : MonoBehaviour
 
 
 
-                                                long localfile_length = (new FileInfo(thefilename).Length);
+                                                long localfile_length = new FileInfo(thefilename).Length;
 
 
-                                                long server_length = CheckIfFileExistsOnServer(@files[jCurrentFile], "ftp.upload-server.example", "FTP_USERNAME_PLACEHOLDER", "FTP_PASSWORD_PLACEHOLDER", @serverlocalfolderpath);
+                                                long server_length = CheckIfFileExistsOnServer(files[jCurrentFile], "ftp.upload-server.example", "FTP_USERNAME_PLACEHOLDER", "FTP_PASSWORD_PLACEHOLDER", serverlocalfolderpath);
                                                 if (localfile_length == server_length)
                                                 {
                                                     numExistingFiles++;
@@ -1401,7 +1401,7 @@ public class TreatmentsManager : MonoBehaviour
                                                 }
                                                 else
                                                 {
-                                                    FileUploadTaskAsync(thefilename, "ftp.upload-server.example", "FTP_USERNAME_PLACEHOLDER", "FTP_PASSWORD_PLACEHOLDER", @serverlocalfolderpath);
+                                                    FileUploadTaskAsync(thefilename, "ftp.upload-server.example", "FTP_USERNAME_PLACEHOLDER", "FTP_PASSWORD_PLACEHOLDER", serverlocalfolderpath);
                                                 }
 
                                             }
@@ -1409,8 +1409,8 @@ public class TreatmentsManager : MonoBehaviour
                                         }
                                         catch
                                         {
-                                            Debug.Log("Error uploading: " + @serverlocalfolderpath + files[jCurrentFile]);
-                                            LogFileManager.LogOut("Error uploading: " + @serverlocalfolderpath + files[jCurrentFile]);
+                                            Debug.Log("Error uploading: " + serverlocalfolderpath + files[jCurrentFile]);
+                                            LogFileManager.LogOut("Error uploading: " + serverlocalfolderpath + files[jCurrentFile]);
                                         }
                                         NumFilesUploaded++;
                                     }
