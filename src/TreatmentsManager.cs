@@ -267,9 +267,9 @@ public class TreatmentsManager : MonoBehaviour
     public static async Task FTP_Upload_async(string filename, string server, string username, string password, string initialPath)
     {
 
-        FileInfo FileInfo = new FileInfo(filename);
+        FileInfo fileInfo = new FileInfo(filename);
 
-        Uri serverloc = new Uri("ftp://" + server + "/" + Path.Combine(initialPath, FileInfo.Name));
+        Uri serverloc = new Uri("ftp://" + server + "/" + Path.Combine(initialPath, fileInfo.Name));
 
         FtpWebRequest request = WebRequest.Create(serverloc) as FtpWebRequest;
         request.Credentials = new NetworkCredential(username, password);
@@ -285,8 +285,8 @@ public class TreatmentsManager : MonoBehaviour
         Stream strm = null;
         try
         {
-            request.ContentLength = FileInfo.Length;
-            fs = FileInfo.OpenRead();
+            request.ContentLength = fileInfo.Length;
+            fs = fileInfo.OpenRead();
             strm = request.GetRequestStream();
             contentLength = fs.Read(buff, 0, buffLength);
             while (contentLength != 0)
@@ -326,8 +326,8 @@ public class TreatmentsManager : MonoBehaviour
 
     private bool PerformUploadLoop(string filename, string server, string username, string password, string initialPath)
     {
-        FileInfo FileInfo = new FileInfo(filename);
-        Uri serverloc = new Uri("ftp://" + server + "/" + Path.Combine(initialPath, FileInfo.Name));
+        FileInfo fileInfo = new FileInfo(filename);
+        Uri serverloc = new Uri("ftp://" + server + "/" + Path.Combine(initialPath, fileInfo.Name));
         FtpWebRequest request = WebRequest.Create(serverloc) as FtpWebRequest;
         request.Credentials = new NetworkCredential(username, password);
         request.KeepAlive = false;
@@ -341,8 +341,8 @@ public class TreatmentsManager : MonoBehaviour
 
         try
         {
-            request.ContentLength = FileInfo.Length;
-            fs = FileInfo.OpenRead();
+            request.ContentLength = fileInfo.Length;
+            fs = fileInfo.OpenRead();
             strm = request.GetRequestStream();
             contentLength = fs.Read(buff, 0, buffLength);
 
@@ -375,21 +375,21 @@ public class TreatmentsManager : MonoBehaviour
     static bool FTP_FileUpload(string filename, string server, string username, string password, string initialPath)
     {
 
-        FileInfo FileInfo = new FileInfo(filename);
+        FileInfo fileInfo = new FileInfo(filename);
 
-        Uri serverloc = new Uri("ftp://" + server + "/" + Path.Combine(initialPath, FileInfo.Name));
+        Uri serverloc = new Uri("ftp://" + server + "/" + Path.Combine(initialPath, fileInfo.Name));
 
         FtpWebRequest request = WebRequest.Create(serverloc) as FtpWebRequest;
         request.Credentials = new NetworkCredential(username, password);
         request.KeepAlive = false;
         request.Method = WebRequestMethods.Ftp.UploadFile;
         request.UseBinary = true;
-        request.ContentLength = FileInfo.Length;
+        request.ContentLength = fileInfo.Length;
 
         int buffLength = 2048;
         byte[] buff = new byte[buffLength];
         int contentLength = 0;
-        FileStream fs = FileInfo.OpenRead();
+        FileStream fs = fileInfo.OpenRead();
         try
         {
             Stream strm = request.GetRequestStream();
