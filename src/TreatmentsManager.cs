@@ -558,7 +558,7 @@ public class TreatmentsManager : MonoBehaviour
         {
 
             string sHistoryLine = string.Empty;
-            string seconds_DateTime;
+            string value_DateTime;
             string last2chars_DateTime = @"";
             string last2chars_sLastDateTime = @"";
 
@@ -588,19 +588,19 @@ public class TreatmentsManager : MonoBehaviour
                         Current_T = 0;
                         Voltage_T = 0;
                         TriggeredFrom_T = 0;
-                        seconds_DateTime = DataFolderManager.instance.GetValueFollowingStringInJSON(sHistoryLine, "DateTime");
+                        value_DateTime = DataFolderManager.instance.GetValueFollowingStringInJSON(sHistoryLine, "DateTime");
 
-                        if (seconds_DateTime == "")
+                        if (value_DateTime == "")
                         {
                             formattedDateTimeString = formattedDateTimeString_previous;
                         }
                         else
                         {
 
-                            seconds_DateTime = seconds_DateTime.Replace(@"T", @"_");
-                            seconds_DateTime = seconds_DateTime.Replace(@":", @"-");
-                            seconds_DateTime = seconds_DateTime.Replace(@"Z", @"");
-                            formattedDateTimeString = seconds_DateTime;
+                            value_DateTime = value_DateTime.Replace(@"T", @"_");
+                            value_DateTime = value_DateTime.Replace(@":", @"-");
+                            value_DateTime = value_DateTime.Replace(@"Z", @"");
+                            formattedDateTimeString = value_DateTime;
                         }
 
 
