@@ -117,16 +117,12 @@ public class TreatmentsManager : MonoBehaviour
     public void UploadFile()
     {
 
-        string localpathfilename;
-
         string FtpPath = "ftp://ftp.files-host.example/data";
-
-        localpathfilename = TreatmentsFile_PathName;
 
         using (WebClient wc = new WebClient())
         {
             wc.Credentials = new NetworkCredential("UPLOAD_USERNAME_PLACEHOLDER", "UPLOAD_PASSWORD_PLACEHOLDER");
-            wc.UploadFile(FtpPath, WebRequestMethods.Ftp.UploadFile, localpathfilename);
+            wc.UploadFile(FtpPath, WebRequestMethods.Ftp.UploadFile, TreatmentsFile_PathName);
         }
     }
 
